@@ -4,12 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 namespace CyteTia
 {
-	public enum StateOfDownLoad
-	{
-		InitOfState,  ProcessInDownLoad, Success_DownLoad, DoApplicationOfUpdate, DoApplicationOfRecover
-	}
-
-
 	public class HasNewFile : System.Windows.Forms.Form
 	{
 		private System.ComponentModel.IContainer components;
