@@ -195,8 +195,7 @@ namespace CyteTia
             }
             else
             {
-                int pos = filePath.LastIndexOf('\\');
-                string sFile = filePath.Substring(pos + 1);
+                string sFile = System.IO.Path.GetFileName(filePath);
                 if (IsUpdateFile(sFile))
                 {
                     FileInfo file = new FileInfo(@filePath);//生成一个FileInfo对象
@@ -964,9 +963,9 @@ namespace CyteTia
         private static bool IsInsideFolder(string baseFolder, string path)
         {
             string basePath = System.IO.Path.GetFullPath(baseFolder);
-            if (!basePath.EndsWith(@"\"))
+            if (!basePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                basePath += @"\";
+                basePath += System.IO.Path.DirectorySeparatorChar;
             }
             string fullPath = System.IO.Path.GetFullPath(path);
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
@@ -1030,7 +1029,7 @@ namespace CyteTia
                     {
                         SourcePath += @"\";
                     }
-                    string sourceName = SourcePath + subdir.ToString();
+                    string sourceName = SourcePath + subdir.Name;
                     CoverFile(sourceName, FileList);
                 }
             }
@@ -1038,17 +1037,17 @@ namespace CyteTia
             {
                 countOfExcute++;
                 string sName = file.Name;
-                if (sName.Equals("WelteTo.exe"))
+                if (sName.Equals("CyteTia.exe"))
                 {
-                    string renamedFile = AppPath + "\\WelteTo_N.exe";
-                    string currentFile = AppPath + "\\WelteTo.exe";
+                    string renamedFile = AppPath + "\\CyteTia_N.exe";
+                    string currentFile = AppPath + "\\CyteTia.exe";
                     if (File.Exists(renamedFile))
                     {
                         File.Delete(renamedFile);
                     }
                     File.Move(currentFile, renamedFile);
-                    File.Copy(SourcePath + "WelteTo.exe", currentFile);
-                    File.Delete(SourcePath + "WelteTo.exe");
+                    File.Copy(SourcePath + "CyteTia.exe", currentFile);
+                    File.Delete(SourcePath + "CyteTia.exe");
                     bCoverOneself = true;
                     count++;
                 }
@@ -1301,8 +1300,8 @@ namespace CyteTia
             {
                 foreach (DirectoryInfo subdir in sourceDir.GetDirectories())
                 {
-                    string sourceName = SourcePath + subdir.ToString();
-                    string targetName = TargetPath + subdir.ToString();
+                    string sourceName = SourcePath + subdir.Name;
+                    string targetName = TargetPath + subdir.Name;
                     RecoverFile(sourceName, targetName, bOverWrite);
                 }
             }
@@ -1313,7 +1312,7 @@ namespace CyteTia
                 string fileTargetName = TargetPath + file.Name;
                 if (bOverWrite == true || !File.Exists(fileTargetName))
                 {
-                    if (file.Name.Equals("WelteTo.exe") && bCoverOneself == false)
+                    if (file.Name.Equals("CyteTia.exe") && bCoverOneself == false)
                     {
                         File.Delete(fileSourceName);
                     }
@@ -1349,7 +1348,7 @@ namespace CyteTia
                     {
                         SourcePath += @"\";
                     }
-                    string sourceName = SourcePath + subdir.ToString();
+                    string sourceName = SourcePath + subdir.Name;
                     count += GetFolderFileCount(sourceName, isOnlyUpdateFile);
                 }
             }
@@ -1387,8 +1386,8 @@ namespace CyteTia
             {
                 foreach (DirectoryInfo subdir in sourceDir.GetDirectories())
                 {
-                    string sourceName = SourcePath + subdir.ToString();
-                    string backupName = BackupPath + subdir.ToString();
+                    string sourceName = SourcePath + subdir.Name;
+                    string backupName = BackupPath + subdir.Name;
                     BackupFile(sourceName, backupName, FileType);
                 }
             }
@@ -1405,7 +1404,7 @@ namespace CyteTia
                     }
                     string backupFileName = BackupPath + fileExe.ToString();
                     File.Copy(sourceFileName, backupFileName);
-                    if (!fileExe.Equals("WelteTo.exe"))
+                    if (!fileExe.Equals("CyteTia.exe"))
                         File.Delete(sourceFileName);
                     backupCount++;
                 }
