@@ -428,11 +428,6 @@ namespace CyteTia
                     Thread.Sleep(100);
                 } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%") && k < 30);
 
-                /// delete backup flag
-                Program.DeleteAllFile(backupPath);
-                /// create xml file
-                CreateXmlFile(Program.NeedUpdateFileList, AppPath);
-
                 string Success = Program.GetWindowText("StringTable", "UpdateSuccess");
                 WorkInfo.Text = Success;
 
@@ -452,7 +447,7 @@ namespace CyteTia
                 Microsoft.Win32.RegistryKey rKey;         
                 if ((rKey = HKLM.OpenSubKey(subKey64, true)) != null)
                 {
-                    String s_version = rKey.GetValue("Version").ToString();
+                    String s_version = Convert.ToString(rKey.GetValue("Version"));
                     if (!s_version.Equals(version))
                     {
                         rKey.SetValue("Version", version);
@@ -469,8 +464,8 @@ namespace CyteTia
                 }
                 else
                 {
-                    rKey = HKLM.OpenSubKey(subKey, true);
-                    String s_Version = rKey.GetValue("Version").ToString();
+                    rKey = HKLM.CreateSubKey(subKey);
+                    String s_Version = Convert.ToString(rKey.GetValue("Version"));
                     if (!s_Version.Equals(version))
                     {
                         rKey.SetValue("Version", version);
@@ -487,6 +482,10 @@ namespace CyteTia
 
 
                 }
+                /// create xml file
+                CreateXmlFile(Program.NeedUpdateFileList, AppPath);
+                /// delete backup flag
+                Program.DeleteAllFile(backupPath);
               
                 /////sleep for a while,wait to close
                 Thread.Sleep(300);
@@ -514,7 +513,7 @@ namespace CyteTia
                 do
                 {
                     Thread.Sleep(100);
-                } while (UpdateProgressBar.Value != 0 && !PercentOfDownload.Text.Equals("0%"));
+                } while (UpdateProgressBar.Value != 0 && !PercentOfDownload.Text.Equals("0%") && pBarThread.IsAlive);
                 WorkInfo.Text = Program.GetWindowText("StringTable", "WorkInfo5");
             }
 
@@ -628,7 +627,7 @@ namespace CyteTia
                     do
                     {
                         System.Threading.Thread.Sleep(100);
-                    } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%"));
+                    } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%") && bAlive);
 
                     WorkInfo.Text = Program.GetWindowText("StringTable", "WorkInfo2");
                     stateOfDownLoad = StateOfDownLoad.Success_DownLoad;
@@ -852,7 +851,7 @@ namespace CyteTia
             }
             catch (Exception)
             {
-                Application.Exit();
+                throw;
             }
 
 

@@ -647,8 +647,6 @@ namespace CyteTia
                     Thread.Sleep(100);
                 } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%") && time < 30);
 
-                Program.DeleteAllFile(DestinationPath);         //删除备份文件夹
-                CreateXmlFile(Program.NeedUpdateFileList, AppPath);       //创建版本号文件
                 string text = Program.GetWindowText("StringTable", "UpdateSuccess");
                 WorkInfo.Text = text;
                 if ((NeedUpdateOutlookAddin && UnInstallOutlook.Equals("0")) || (NeedUpdateActAddin && UnInstallOutlook.Equals("1")))
@@ -772,7 +770,7 @@ namespace CyteTia
                     string REG_WOW64_6432_NEW_WRITE_KEY = "SOFTWARE\\Wow6432Node\\RenvoRia\\Presto! BizCard 6";
                     if ((RegWOWKey = Registry.LocalMachine.OpenSubKey(REG_WOW64_6432_WRITE_KEY, true)) != null)
                     {
-                        string VerWOWStr = RegWOWKey.GetValue("Version").ToString();
+                        string VerWOWStr = Convert.ToString(RegWOWKey.GetValue("Version"));
                         if (!VerWOWStr.Equals(VersionStr))
                         {
                             RegWOWKey.SetValue("Version", VersionStr);
@@ -789,8 +787,8 @@ namespace CyteTia
                     }
                     else
                     {
-                        RegWOWKey = Registry.LocalMachine.OpenSubKey(REG_WOW64_WRITE_KEY, true);
-                        string VerWOWStr = RegWOWKey.GetValue("Version").ToString();
+                        RegWOWKey = Registry.LocalMachine.CreateSubKey(REG_WOW64_WRITE_KEY);
+                        string VerWOWStr = Convert.ToString(RegWOWKey.GetValue("Version"));
                         if (!VerWOWStr.Equals(VersionStr))
                         {
                             RegWOWKey.SetValue("Version", VersionStr);
@@ -806,6 +804,8 @@ namespace CyteTia
                         }
                     }
                 }
+                CreateXmlFile(Program.NeedUpdateFileList, AppPath);       //创建版本号文件
+                Program.DeleteAllFile(DestinationPath);         //删除备份文件夹
             }
             catch (Exception ex)
             {
@@ -945,7 +945,7 @@ namespace CyteTia
                 do
                 {
                     Thread.Sleep(100);
-                } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%"));
+                } while (UpdateProgressBar.Value != 1000 && !PercentOfDownload.Text.Equals("100%") && bAlive);
 
                 WorkInfo.Text = Program.GetWindowText("StringTable", "WorkInfo2");
                 stateOfDownLoad = StateOfDownLoad.Success_DownLoad;
@@ -1167,7 +1167,7 @@ namespace CyteTia
             }
             catch (Exception e)
             {
-                Application.Exit();
+                throw e;
             }
         }
 

@@ -484,7 +484,7 @@ namespace CyteTia
                 RegistryKey local = Registry.LocalMachine;
                 if ((myReg = local.OpenSubKey(szRegPath_64, true)) != null)
                 {
-                    string vsValue = myReg.GetValue("Version").ToString();
+                    string vsValue = Convert.ToString(myReg.GetValue("Version"));
                     if (!vsValue.Equals(sRegFlag))
                     {
                          myReg.SetValue("Version", sRegFlag);
@@ -493,7 +493,7 @@ namespace CyteTia
                 else
                 {
                    myReg=local.OpenSubKey(szRegPath_32, true);
-                   string vsValue = myReg.GetValue("Version").ToString();
+                   string vsValue = Convert.ToString(myReg.GetValue("Version"));
                    if (!vsValue.Equals(sRegFlag))
                    {
                        myReg.SetValue("Version", sRegFlag);
