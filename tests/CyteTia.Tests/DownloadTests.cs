@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using Microsoft.Win32;
 using NUnit.Framework;
 
 namespace CyteTia.Tests
@@ -65,9 +67,8 @@ namespace CyteTia.Tests
             Assert.That(((Button)Field(form, "CancelDownload")).Text, Is.EqualTo(Program.GetWindowText("StringTable", "IDS_CLOSE")));
         }
 
-        /// <summary>Backs up the program folder's .exe files, covers the downloaded files into place and puts back
-        /// the backed-up files that the update did not replace, as Download.StartCoverUpdateFile does.</summary>
-        private Download ApplySampleUpdate()
+        /// <summary>The program folder and the downloaded sample update in the update folder.</summary>
+        private Download DownloadedSampleUpdate()
         {
             Write("App/ReadMe.txt", "old readme");
             Write("App/Plugins/Plugin.txt", "old plugin");
@@ -78,7 +79,14 @@ namespace CyteTia.Tests
             Write("Update/CyteTia.exe", "new updater");
             Download form = new Download();
             SetField(form, "AppPath", Root + @"\App\");
+            return form;
+        }
 
+        /// <summary>Backs up the program folder's .exe files, covers the downloaded files into place and puts back
+        /// the backed-up files that the update did not replace, as Download.StartCoverUpdateFile does.</summary>
+        private Download ApplySampleUpdate()
+        {
+            Download form = DownloadedSampleUpdate();
             Call(form, "BackupFile", Root + @"\App\", Root + @"\Backup\", ".exe");
             Call(form, "CoverFile", Root + @"\Update\", Program.NeedUpdateFileList);
             Call(form, "RecoverFile", Root + @"\Backup\", Root + @"\App\", false);
@@ -121,6 +129,61 @@ namespace CyteTia.Tests
             Assert.That(File.ReadAllText(Root + "/App/Plugins/Plugin.txt"), Is.EqualTo("old plugin"));
             Assert.That(File.ReadAllText(Root + "/App/CyteTia.exe"), Is.EqualTo("old updater"));
             Assert.That(Directory.GetFiles(Root + "/Backup", "*", SearchOption.AllDirectories), Is.Empty);
+        }
+
+        /// <summary>Clicks the button that reads "Update" once the download is done, answers OK to each message
+        /// box and waits until covering has ended.</summary>
+        private void ClickUpdate(Download form)
+        {
+            Write("CyteTia.ini", "[Common]\r\nAppNumber=0\r\n");
+            Program.UpdateFileCount = 3; // the sample update's three files, CyteTia.exe among them
+            SetField(form, "stateOfDownLoad", StateOfDownLoad.Success_DownLoad);
+            Call(form, "CancelDownload_Click", form, EventArgs.Empty);
+            Thread apply = (Thread)Field(form, "oThread");
+            apply.IsBackground = true;
+            for (int waited = 0; apply.IsAlive && waited < 30000; waited += 100)
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    box.Invoke(new MethodInvoker(box.Close));
+                Thread.Sleep(100);
+            }
+            Assert.That(apply.IsAlive, Is.False, "covering never ends");
+        }
+
+        [Test]
+        public void Apply_RecordsTheVersionFromExecuteIniInTheRegistry()
+        {
+            Download form = DownloadedSampleUpdate();
+            Write("App/LUTRAY.ini", "[RenvoRia]\r\nProductName=CyteTiaTest\r\n");
+            Write("App/Execute.ini", "[Version]\r\nVersion=6.0.1.100\r\n");
+            try
+            {
+                ClickUpdate(form);
+
+                Assert.That(((Label)Field(form, "WorkInfo")).Text, Is.EqualTo(Program.GetWindowText("StringTable", "UpdateSuccess")));
+                Assert.That(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RenvoRia\CyteTiaTest").GetValue("Version"), Is.EqualTo("6.0.1"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\RenvoRia\CyteTiaTest", false);
+            }
+            Assert.That(File.ReadAllText(Root + "/App/ReadMe.txt"), Is.EqualTo("new readme"));
+            Assert.That(File.Exists(Root + "/App/FileVersion.xml"), Is.True);
+            Assert.That(Directory.GetFiles(Root + "/Backup", "*", SearchOption.AllDirectories), Is.Empty);
+        }
+
+        [Test]
+        public void Restore_WhenTheInstalledVersionListCannotBeWritten_PutsTheOldFilesBack()
+        {
+            Download form = DownloadedSampleUpdate();
+            Directory.CreateDirectory(Root + "/App/FileVersion.xml");
+
+            ClickUpdate(form);
+
+            Assert.That(((Label)Field(form, "WorkInfo")).Text, Is.EqualTo(Program.GetWindowText("StringTable", "WorkInfo5")));
+            Assert.That(File.ReadAllText(Root + "/App/ReadMe.txt"), Is.EqualTo("old readme"));
+            Assert.That(File.ReadAllText(Root + "/App/Plugins/Plugin.txt"), Is.EqualTo("old plugin"));
+            Assert.That(File.ReadAllText(Root + "/App/Helper.exe"), Is.EqualTo("helper"));
         }
     }
 }

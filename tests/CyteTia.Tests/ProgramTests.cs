@@ -53,7 +53,6 @@ namespace CyteTia.Tests
         [Test]
         public void WriteReg_RecordsTheVersionInTheRegistryAndTurnsItselfOff()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Root + "/registry");
             Write("CyteTia.ini", "[Common]\r\nWriteReg=true\r\nProductName=Product\r\n" +
                 "[WriteReg]\r\nVersion=6.0.1\r\nRegPath_32=SOFTWARE\\CyteTiaTest\r\nRegPath_64=SOFTWARE\\Wow6432Node\\CyteTiaTest\r\n");
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CyteTiaTest").SetValue("Version", "6.0.0");

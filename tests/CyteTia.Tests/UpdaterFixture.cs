@@ -9,11 +9,17 @@ namespace CyteTia.Tests
     /// <summary>
     /// Points Program's settings at a temporary folder (LocalAppData, its Update and Backup folders and
     /// CyteTia.ini) and sets the built-in strings as Program.Main does. Tests run under MONO_IOMAP=all, as
-    /// the program does, so the program's '\' paths reach the temporary folder.
+    /// the program does, so the program's '\' paths reach the temporary folder. Mono's registry store is kept
+    /// beside the tests (Mono reads MONO_REGISTRY_PATH once, at the first registry call).
     /// </summary>
     public abstract class UpdaterFixture
     {
         protected string Root;
+
+        static UpdaterFixture()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(TestContext.CurrentContext.TestDirectory, "registry"));
+        }
 
         [SetUp]
         public void SetUpFolders()
