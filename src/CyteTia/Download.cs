@@ -182,15 +182,15 @@ namespace CyteTia
         //计算下载文件总大小
         static private long FileSize(string filePath)
         {
-            long FileSize = 0;
+            long fileSize = 0;
             string[] fileNames;
 
-            if (!File.Exists(@filePath))
+            if (!File.Exists(filePath))
             {
-                fileNames = System.IO.Directory.GetFileSystemEntries(@filePath);//获取指定目录及子目录中所有子目录和文件名。
+                fileNames = System.IO.Directory.GetFileSystemEntries(filePath);//获取指定目录及子目录中所有子目录和文件名。
                 foreach (string file in fileNames)//遍历所有的文件和目录
                 {
-                    FileSize += Download.FileSize(file);//递归
+                    fileSize += FileSize(file);//递归
                 }
             }
             else
@@ -198,7 +198,7 @@ namespace CyteTia
                 string sFile = System.IO.Path.GetFileName(filePath);
                 if (IsUpdateFile(sFile))
                 {
-                    FileInfo file = new FileInfo(@filePath);//生成一个FileInfo对象
+                    FileInfo file = new FileInfo(filePath);//生成一个FileInfo对象
                     Trace.WriteLine(filePath + "\n");
                     return file.Length;
                 }
@@ -207,7 +207,7 @@ namespace CyteTia
                     return (0);
                 }
             }
-            return FileSize;
+            return fileSize;
         }
 
         //定时更新进度条
@@ -219,7 +219,7 @@ namespace CyteTia
                 do
                 {
                     fileLength = 0;
-                    string[] fileNames = System.IO.Directory.GetFileSystemEntries(@MyUpdateFolder);//获取指定目录及子目录中所有子目录和文件名。
+                    string[] fileNames = System.IO.Directory.GetFileSystemEntries(MyUpdateFolder);//获取指定目录及子目录中所有子目录和文件名。
                     foreach (string file in fileNames)//遍历所有的文件和目录
                     {
                         fileLength += FileSize(file);
@@ -267,7 +267,7 @@ namespace CyteTia
                     }
                     if (coverCount < TotalFileCount)
                     {
-                        UpdateProgressBar.Value = (int)((coverCount * 1000) / (TotalFileCount));
+                        UpdateProgressBar.Value = (coverCount * 1000) / TotalFileCount;
                         Thread.Sleep(200);
                     }
                     else
@@ -275,8 +275,8 @@ namespace CyteTia
                         coverCount = TotalFileCount;
                         UpdateProgressBar.Value = 1000;
                     }
-                    int Updown = (int)((coverCount * 100) / TotalFileCount);
-                    PercentOfDownload.Text = Updown.ToString() + "%";
+                    int percent = (coverCount * 100) / TotalFileCount;
+                    PercentOfDownload.Text = percent.ToString() + "%";
                 } while (UpdateProgressBar.Value != 1000);
             }
             catch (Exception ex)
@@ -315,7 +315,6 @@ namespace CyteTia
         {
             if (stateOfDownLoad == StateOfDownLoad.InitOfState || stateOfDownLoad == StateOfDownLoad.ProcessInDownLoad)
             {
-                string DestinationPath = Program.LocalAppData + Program.UpdatePath;//本地更新程序文件夹
                 string text = Program.GetWindowText("StringTable", "IfCancelUpdate");
                 string caption = Program.GetWindowText("StringTable", "Cancel");
                 try
@@ -519,7 +518,7 @@ namespace CyteTia
                 int nAppNum = int.Parse(appNumber);
                 Process[][] procAllApp = new Process[nAppNum][];
                 bool isFirstAct = true;
-                bool isFirstOutlook = true;
+                bool isFirstApp = true;
                 List<string> AppFileList = new List<string>();
                 string sConfirmCaptionA = Program.GetWindowText("StringTable", "CloseRunningAp");
                 string sConfirmCaptionB = Program.GetWindowText("StringTable", "Title");
@@ -568,9 +567,9 @@ namespace CyteTia
                                 process.Kill();
                             }
                         }
-                        if (isFirstOutlook)
+                        if (isFirstApp)
                         {
-                            isFirstOutlook = false;
+                            isFirstApp = false;
                             RestartAppPath = System.Windows.Forms.Application.StartupPath + "\\" + sAppName + ".exe";
                         }
                     }
@@ -615,7 +614,7 @@ namespace CyteTia
                         }
                         Program.WritePrivateProfileString("Utility", "IDS_UPDATEOUTLOOK", "1", StartAppAddInIniFile);
                         Program.WritePrivateProfileString("Utility", "IDS_SHOWOUTLOOKADDIN", "0", StartAppAddInIniFile);
-                        Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, 5);
+                        Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, (int)ShowCommands.SW_SHOW);
                         for (Process[] procAllApp1 = Process.GetProcessesByName("RegsiterBCR"); procAllApp1.Length > 0; procAllApp1 = Process.GetProcessesByName("RegsiterBCR"))
                         {
                             System.Threading.Thread.Sleep(100);
@@ -655,7 +654,7 @@ namespace CyteTia
                     {
                         Program.WritePrivateProfileString("Utility", "IDS_UPDATEOUTLOOK", "1", StartAppAddInIniFile);
                         Program.WritePrivateProfileString("Utility", "IDS_SHOWOUTLOOKADDIN", "1", StartAppAddInIniFile);
-                        Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, 5);
+                        Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, (int)ShowCommands.SW_SHOW);
                         for (Process[] procAllApp1 = Process.GetProcessesByName("RegsiterBCR"); procAllApp1.Length > 0; procAllApp1 = Process.GetProcessesByName("RegsiterBCR"))
                         {
                             System.Threading.Thread.Sleep(100);
@@ -667,7 +666,7 @@ namespace CyteTia
                         }
                     }
                 }
-                Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, 5);
+                Program.ShellExecute(IntPtr.Zero, "open", sApplication, sIgnoreMsg, null, (int)ShowCommands.SW_SHOW);
                 for (Process[] procAllApp1 = Process.GetProcessesByName("RegsiterBCR"); procAllApp1.Length > 0; procAllApp1 = Process.GetProcessesByName("RegsiterBCR"))
                 {
                     System.Threading.Thread.Sleep(100);
@@ -707,14 +706,12 @@ namespace CyteTia
                     {
 
                         string str = "/c " + "\"" + SalesForcePath + "\"";
-                        IntPtr iRet = Program.ShellExecute(IntPtr.Zero, "open", sSystemFolder, str, null, 0);
-                        int n = iRet.ToInt32();
+                        Program.ShellExecute(IntPtr.Zero, "open", sSystemFolder, str, null, (int)ShowCommands.SW_HIDE);
                     }
                     if (NeedUpdateGoogleContacts)
                     {
                         string str = "/c " + "\"" + GoogleContactsPath + "\"";
-                        IntPtr iRet = Program.ShellExecute(IntPtr.Zero, "open", sSystemFolder, str, null, 0);
-                        int n = iRet.ToInt32();
+                        Program.ShellExecute(IntPtr.Zero, "open", sSystemFolder, str, null, (int)ShowCommands.SW_HIDE);
                     }
                 }
                 if (NeedUpdateCyteTiainixFile)
@@ -865,7 +862,6 @@ namespace CyteTia
                         MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
                     return;
                 }
-                int count = Program.UpdateFileCount;
 
                 //下载文件
                 DirectoryInfo dir = new DirectoryInfo(MyUpdateFolder);
@@ -873,21 +869,21 @@ namespace CyteTia
                     System.IO.Directory.CreateDirectory(MyUpdateFolder);
                 foreach (var item in Program.NeedUpdateFileList)
                 {
-                    DownloadFile re = (DownloadFile)item;
+                    DownloadFile myFile = (DownloadFile)item;
 
-                    if (!re.CanUpdate)
+                    if (!myFile.CanUpdate)
                     {
                         base.Show();
                         continue;
                     }
 
-                    string filename = re.Name;
+                    string filename = myFile.Name;
                     string source = url;
                     string dest = MyUpdateFolder;
 
-                    if (re.Method.Equals("InPlace"))
+                    if (myFile.Method.Equals("InPlace"))
                     {
-                        string path1 = re.Path;
+                        string path1 = myFile.Path;
 
                         if (!String.IsNullOrEmpty(path1))
                         {
@@ -911,9 +907,9 @@ namespace CyteTia
                             {
                                 throw (new Exception());
                             }
-                            if (!System.IO.Directory.Exists(@dest))
+                            if (!System.IO.Directory.Exists(dest))
                             {
-                                System.IO.Directory.CreateDirectory(@dest);
+                                System.IO.Directory.CreateDirectory(dest);
                             }
                         }
 
@@ -932,11 +928,11 @@ namespace CyteTia
                     }
                     if (System.IO.File.Exists(dest))
                         File.Delete(dest);
-                    re.Flag = true;
+                    myFile.Flag = true;
                     MyClient.DownloadFile(source, dest);
 
                     FileInfo fileDest = new FileInfo(dest);
-                    if (re.Size != fileDest.Length || bAlive == false)
+                    if (myFile.Size != fileDest.Length || bAlive == false)
                     {
                         throw (new Exception());
                     }
@@ -1100,9 +1096,9 @@ namespace CyteTia
                                 string DestFileInfor = DestFilePath + sName;
                                 //备份文件路经以及文件名
                                 string DestBackupPath = Program.LocalAppData + Program.BackupPath + f2.Path;
-                                if (!System.IO.Directory.Exists(@DestBackupPath))
+                                if (!System.IO.Directory.Exists(DestBackupPath))
                                 {
-                                    System.IO.Directory.CreateDirectory(@DestBackupPath);
+                                    System.IO.Directory.CreateDirectory(DestBackupPath);
                                 }
                                 DestBackupPath += sName;
                                 if (!File.Exists(DestBackupPath) && File.Exists(DestFileInfor))
@@ -1141,22 +1137,22 @@ namespace CyteTia
                 XmlNode node = myDoc.CreateXmlDeclaration("1.0", "utf-8", null);
                 myDoc.AppendChild(node);
                 XmlNode root = myDoc.CreateElement("FileList");
-                XmlElement leafA4 = myDoc.CreateElement("Update");
-                root.AppendChild(leafA4);
-                XmlElement cityNodes = (XmlElement)root;
-                cityNodes.SetAttribute("ProductName", "Presto! BizCard");
+                XmlElement updateNode = myDoc.CreateElement("Update");
+                root.AppendChild(updateNode);
+                XmlElement rootElement = (XmlElement)root;
+                rootElement.SetAttribute("ProductName", "Presto! BizCard");
                 myDoc.AppendChild(root);
-                root = leafA4;
+                root = updateNode;
                 foreach (var item in FileList)
                 {
-                    DownloadFile re = (DownloadFile)item;
-                    XmlElement tempA2 = myDoc.CreateElement("file");
-                    tempA2.SetAttribute("Name", re.Name);
-                    tempA2.SetAttribute("Version", re.Version);
-                    re.Path = re.Path.Replace(@"\", "/");
-                    re.Path = re.Path.TrimEnd('/');
-                    tempA2.SetAttribute("Path", re.Path);
-                    root.AppendChild(tempA2);
+                    DownloadFile myFile = (DownloadFile)item;
+                    XmlElement fileNode = myDoc.CreateElement("file");
+                    fileNode.SetAttribute("Name", myFile.Name);
+                    fileNode.SetAttribute("Version", myFile.Version);
+                    myFile.Path = myFile.Path.Replace(@"\", "/");
+                    myFile.Path = myFile.Path.TrimEnd('/');
+                    fileNode.SetAttribute("Path", myFile.Path);
+                    root.AppendChild(fileNode);
                 }
                 FilePath = FilePath + "\\" + Program.FileVersionXMLName;
                 if (File.Exists(FilePath))
@@ -1402,7 +1398,7 @@ namespace CyteTia
                     {
                         System.IO.Directory.CreateDirectory(BackupPath);
                     }
-                    string backupFileName = BackupPath + fileExe.ToString();
+                    string backupFileName = BackupPath + fileExe;
                     File.Copy(sourceFileName, backupFileName);
                     if (!fileExe.Equals("CyteTia.exe"))
                         File.Delete(sourceFileName);
