@@ -116,8 +116,7 @@ namespace CyteTia
                 langFolder = language;
             }
 
-            string strTemp = Application.StartupPath;
-            string langFilePath = strTemp + @"\" + GetUpdateData("Common", "LanguageFolder", IniFile) + @"\" + langFolder + @"\";
+            string langFilePath = Application.StartupPath + @"\" + GetUpdateData("Common", "LanguageFolder", IniFile) + @"\" + langFolder + @"\";
             return langFilePath;
         }
 
@@ -266,9 +265,7 @@ namespace CyteTia
                 if (!File.Exists(strTempXml2))
                 {
                     string sTempExe = Application.StartupPath + @"\XMLAssistant.exe";
-                    string StringXMLPath = strTempXml2;
-
-                    ShellExecute(IntPtr.Zero, "open", sTempExe, StringXMLPath, null, (int)ShowCommands.SW_SHOW);
+                    ShellExecute(IntPtr.Zero, "open", sTempExe, strTempXml2, null, (int)ShowCommands.SW_SHOW);
 
                     Process[] pVelteNia =
                        Process.GetProcessesByName("XMLAssistant");
@@ -473,9 +470,6 @@ namespace CyteTia
                 return;
             }
 
-            string sRegFlag = sTempVersion.ToString();
-            string sProdName = sTempProdName.ToString();
-
             try
             {
                 string szRegPath_32 = GetUpdateData("WriteReg", "RegPath_32", IniFile);
@@ -485,18 +479,18 @@ namespace CyteTia
                 if ((myReg = local.OpenSubKey(szRegPath_64, true)) != null)
                 {
                     string vsValue = Convert.ToString(myReg.GetValue("Version"));
-                    if (!vsValue.Equals(sRegFlag))
+                    if (!vsValue.Equals(sTempVersion))
                     {
-                         myReg.SetValue("Version", sRegFlag);
+                         myReg.SetValue("Version", sTempVersion);
                     }
                 }
                 else
                 {
                    myReg=local.OpenSubKey(szRegPath_32, true);
                    string vsValue = Convert.ToString(myReg.GetValue("Version"));
-                   if (!vsValue.Equals(sRegFlag))
+                   if (!vsValue.Equals(sTempVersion))
                    {
-                       myReg.SetValue("Version", sRegFlag);
+                       myReg.SetValue("Version", sTempVersion);
                    }
                  
                 }
