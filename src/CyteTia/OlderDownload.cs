@@ -288,7 +288,7 @@ namespace CyteTia
         {
             try
             {
-                string backupFlag = Program.LocalAppData + Program.BackupPath;
+                string backupPath = Program.LocalAppData + Program.BackupPath;
                 coverCount = 0;
                 TotalFileCount = Program.UpdateFileCount;
                 do
@@ -297,7 +297,7 @@ namespace CyteTia
                     if (stateOfDownLoad == StateOfDownLoad.DoApplicationOfRecover)
                     {
                        
-                        coverCount = GetFolderFileCount(backupFlag, true);
+                        coverCount = GetFolderFileCount(backupPath, true);
                        
                     }
                     //process of cover files 
@@ -317,7 +317,7 @@ namespace CyteTia
                         coverCount = TotalFileCount;
                         UpdateProgressBar.Value = 1000;
                     }
-                    int percent = (int)((coverCount * 100) / TotalFileCount);
+                    int percent = (coverCount * 100) / TotalFileCount;
                     PercentOfDownload.Text = percent.ToString() + "%";
                 } while (UpdateProgressBar.Value != 1000);
 
@@ -432,8 +432,8 @@ namespace CyteTia
                 WorkInfo.Text = Success;
 
                 ///we'll modify Version in registry
-                string sRavIniPath = AppPath + "LUTRAY.ini";
-                string sProductName = Program.GetUpdateData("RenvoRia", "ProductName", sRavIniPath);
+                string sLutrayIniPath = AppPath + "LUTRAY.ini";
+                string sProductName = Program.GetUpdateData("RenvoRia", "ProductName", sLutrayIniPath);
 
                 
                 string iniFile = AppPath + "BizCard.ini";
@@ -484,7 +484,7 @@ namespace CyteTia
                 }
                 /// create xml file
                 CreateXmlFile(Program.NeedUpdateFileList, AppPath);
-                /// delete backup flag
+                /// delete backup files
                 Program.DeleteAllFile(backupPath);
               
                 /////sleep for a while,wait to close
@@ -558,7 +558,6 @@ namespace CyteTia
                 }
                 else
                 {
-                    int Number = Program.UpdateFileCount;
                     //check update folder
                     DirectoryInfo myUpdateFolder = new DirectoryInfo(MyUpdateFolder);
                     if (!myUpdateFolder.Exists)
@@ -764,13 +763,13 @@ namespace CyteTia
 								System.IO.Directory.CreateDirectory(sFullTargetPath);
 							}
 							string sFullTargetFile = sFullTargetPath + fileName;
-							string ppath = Program.LocalAppData + Program.BackupPath + myFile.Path;
-							if (!System.IO.Directory.Exists(ppath)) {
-								System.IO.Directory.CreateDirectory(ppath);
+							string sBackupPath = Program.LocalAppData + Program.BackupPath + myFile.Path;
+							if (!System.IO.Directory.Exists(sBackupPath)) {
+								System.IO.Directory.CreateDirectory(sBackupPath);
 							}
-							ppath += fileName;
-							if (!System.IO.File.Exists(ppath) && System.IO.File.Exists(sFullTargetFile)) {
-								System.IO.File.Copy(sFullTargetFile, ppath, true);
+							sBackupPath += fileName;
+							if (!System.IO.File.Exists(sBackupPath) && System.IO.File.Exists(sFullTargetFile)) {
+								System.IO.File.Copy(sFullTargetFile, sBackupPath, true);
 								backupCount++;
 							}
 							System.IO.File.Copy(sFullSourceFile, sFullTargetFile, true);
@@ -994,7 +993,6 @@ namespace CyteTia
             if (stateOfDownLoad == StateOfDownLoad.InitOfState || stateOfDownLoad == StateOfDownLoad.ProcessInDownLoad)
             {
                 ///process hadn't finished
-                string cancelPath = Program.LocalAppData + Program.UpdatePath;
                 string WarningUpdateRunning = Program.GetWindowText("StringTable", "IfCancelUpdate");
                 string caption = Program.GetWindowText("StringTable", "Cancel");
 
@@ -1278,7 +1276,7 @@ namespace CyteTia
                     {
                         Directory.CreateDirectory(BackupPath);
                     }
-                    string targetFile = BackupPath + fileName.ToString();
+                    string targetFile = BackupPath + fileName;
                     File.Copy(sourceFile, targetFile);
                     ////delete old file;
                     if(!fileName.Equals("CyteTia.exe"))
