@@ -1051,25 +1051,25 @@ namespace CyteTia
                 {
                     foreach (var item in FileList)
                     {
-                        DownloadFile f2 = (DownloadFile)item;
-                        if (sName.Equals(f2.Name))
+                        DownloadFile myFile = (DownloadFile)item;
+                        if (sName.Equals(myFile.Name))
                         {
                             if (!SourcePath.EndsWith(@"\"))
                             {
                                 SourcePath += @"\";
                             }
-                            string fileInfor = SourcePath + sName;
-                            f2.Path = f2.Path.Replace(@"/", @"\");
-                            if (!f2.Path.StartsWith(@"\"))
+                            string sourceFileName = SourcePath + sName;
+                            myFile.Path = myFile.Path.Replace(@"/", @"\");
+                            if (!myFile.Path.StartsWith(@"\"))
                             {
-                                f2.Path = @"\" + f2.Path;
+                                myFile.Path = @"\" + myFile.Path;
                             }
-                            if (!f2.Path.EndsWith(@"\"))
+                            if (!myFile.Path.EndsWith(@"\"))
                             {
-                                f2.Path += @"\";
+                                myFile.Path += @"\";
                             }
 
-                            string targetPath = GetTargetPath(f2.RelativePath);
+                            string targetPath = GetTargetPath(myFile.RelativePath);
                             if (targetPath.EndsWith(@"\"))
                             {
                                 targetPath = targetPath.TrimEnd('\\');
@@ -1082,32 +1082,32 @@ namespace CyteTia
                             {
                                 updatepath = updatepath.TrimEnd('\\');
                             }
-                            updatepath += f2.Path;
+                            updatepath += myFile.Path;
                             if (SourcePath.Equals(updatepath))
                             {
                                 //客户端程序所在文件夹和新插件更新文件所在文件夹路径相同并且该文件名在需要更新的文件列表中
                                 //空间文件夹路径
-                                string DestFilePath = targetPath + f2.Path;
+                                string DestFilePath = targetPath + myFile.Path;
                                 if (!System.IO.Directory.Exists(DestFilePath))
                                 {
                                     System.IO.Directory.CreateDirectory(DestFilePath);
                                 }
                                 //空间文件名
-                                string DestFileInfor = DestFilePath + sName;
+                                string DestFileName = DestFilePath + sName;
                                 //备份文件路经以及文件名
-                                string DestBackupPath = Program.LocalAppData + Program.BackupPath + f2.Path;
+                                string DestBackupPath = Program.LocalAppData + Program.BackupPath + myFile.Path;
                                 if (!System.IO.Directory.Exists(DestBackupPath))
                                 {
                                     System.IO.Directory.CreateDirectory(DestBackupPath);
                                 }
                                 DestBackupPath += sName;
-                                if (!File.Exists(DestBackupPath) && File.Exists(DestFileInfor))
+                                if (!File.Exists(DestBackupPath) && File.Exists(DestFileName))
                                 {
-                                    File.Copy(DestFileInfor, DestBackupPath, true);
+                                    File.Copy(DestFileName, DestBackupPath, true);
                                     backupCount++;
                                 }
-                                File.Copy(fileInfor, DestFileInfor, true);
-                                File.Delete(fileInfor);
+                                File.Copy(sourceFileName, DestFileName, true);
+                                File.Delete(sourceFileName);
                                 count++;
                                 break;
                             }
