@@ -1,7 +1,7 @@
 /* Stand-in for the Windows DLLs that CyteTia calls (kernel32, user32, shell32 and CopyInixToini.dll),
  * for running under Mono where Windows is not the host. Stubs.targets builds it into one shared object
  * and places it beside CyteTia.exe under each file name that Mono looks for.
- * Only the members that CyteTia declares are here. Strings arrive as UTF-8. */
+ * Only the members that CyteTia calls are here. Strings arrive as UTF-8. */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dirent.h>
@@ -169,11 +169,6 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     return ok;
 }
 
-int Wow64RevertWow64FsRedirection(void *old_value)
-{
-    return 1;
-}
-
 /* shell32: starts the file with its parameters (a .exe under mono). As on Windows, a value of 32 or less
  * is an error: 2 when the file does not exist. */
 intptr_t ShellExecute(void *hwnd, const char *operation, const char *file, const char *parameters,
@@ -232,7 +227,7 @@ intptr_t ShellExecute(void *hwnd, const char *operation, const char *file, const
     return 42;
 }
 
-/* user32: there is no window menu and no other program's window here. */
+/* user32: there is no window menu here. */
 int GetSystemMenu(int hwnd, int revert)
 {
     return 0;
@@ -241,16 +236,6 @@ int GetSystemMenu(int hwnd, int revert)
 int EnableMenuItem(int menu, int item, int enable)
 {
     return -1;
-}
-
-int FindWindow(const char *class_name, const char *window_name)
-{
-    return 0;
-}
-
-int SendMessage(int hwnd, int msg, int wparam, void *lparam)
-{
-    return 0;
 }
 
 /* CopyInixToini.dll: copies the .inix file to the .ini path, not over an existing file when asked so. */
